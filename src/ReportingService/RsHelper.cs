@@ -1,0 +1,78 @@
+using System;
+using Microsoft.Win32;
+using System.Runtime.Versioning;
+
+namespace Ixdalin.CertificateTool.BisConfigurator.ReportingService
+{
+    [SupportedOSPlatform("windows")]
+    public class RsHelper
+    {
+        public int GetInstalledNamesapceVersion()
+        {
+            // A missing value yields 0, which selects the older instance-name lookup below.
+            return Convert.ToInt32(Registry.GetValue(AppConstants.RootRegistryKey, AppConstants.RSVersionKey , 0));
+        }
+
+        /// <summary>
+        /// From namespace version 14 on, the instance name is always "SSRS". Older versions need
+        /// the registry value.
+        /// </summary>
+        public string GetDbInstanceName()
+        {
+            string reportingServicesInstanceName = string.Empty;
+            if (GetInstalledNamesapceVersion() >= 14)
+            {
+                reportingServicesInstanceName = AppConstants.SSRS;
+            }
+            else
+            {
+                reportingServicesInstanceName = (string)Registry.GetValue(AppConstants.RootRegistryKey, AppConstants.RsInstanceNameKey, AppConstants.SSRS);
+                // The default "SSRS" doubles as the "missing" marker, so a real older instance
+                // named SSRS is also rejected.
+                if (reportingServicesInstanceName == AppConstants.SSRS)
+                {
+                    //registry value Error
+                    throw new Exception("No value found for registry key " + AppConstants.RsInstanceNameKey);
+                }
+            }
+
+            return reportingServicesInstanceName;
+        }
+
+        /// <summary>
+        /// Lowercases the URL, switches to https, swaps the host and maps ":80" to ":443". The
+        /// result is written to the registry.
+        /// </summary>
+        public string SetReportingServiceUrltoHttpsInRegistry(string url, string hostName)
+        {
+            url = url.ToLower();
+            if (!url.StartsWith(AppConstants.HttpsProtocol))
+            {
+                // Replaces every "http", not just the scheme, so any later "http" in the path also
+                // changes.
+                url = url.ToLower().Replace(AppConstants.HttpProtocol, AppConstants.HttpsProtocol);
+            }
+
+            if (!string.IsNullOrEmpty(hostName))
+            {
+                var serverAddress = url.Split('/')[2];
+                //Split the port number
+                if (serverAddress.Contains(':'))
+                {
+                    serverAddress = serverAddress.Split(':')[0];
+                }
+
+                if (serverAddress.ToLower() != hostName.ToLower())
+                {
+                    // A plain text replace. It also changes any other place where the old host
+                    // string appears.
+                    url = url.Replace(serverAddress, hostName);
+                }
+            }
+
+            url = url.Replace(AppConstants.PortString, AppConstants.SecurePortString);
+            Registry.SetValue(AppConstants.RootRegistryKey, AppConstants.RSUrlKey, url);
+            return url;
+        }
+    }
+}
