@@ -3,8 +3,6 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Ixdalin.CertificateTool.BisConfigurator.Common;
 using Ixdalin.CertificateTool.NuGet.Configuration;
-using Ixdalin.CertificateTool.NuGet.Domain.Exceptions;
-using Ixdalin.CertificateTool.NuGet.Domain.Extensions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Web.Administration;
 using SslCertBinding.Net;
