@@ -89,16 +89,13 @@ namespace Tests
         public void ChangesNothingWithoutAThumbprintOrItsCertificate()
         {
             var machine = IisMachine();
-            var registry = machine.Registry;
-            registry[Machine.CertificateKey]["BisCertThumbprint"] = "";
-            machine.Registry = registry;
+            machine.SetRegistryValue(Machine.CertificateKey, "BisCertThumbprint", "");
             var files = machine.Files();
 
             Machine.PostExecution(Machine.Configuration(new[] { "IIS_IUSRS" }));
             Assert.Equal(files, machine.Files());
 
-            registry[Machine.CertificateKey]["BisCertThumbprint"] = "0123456789ABCDEF0123456789ABCDEF01234567";
-            machine.Registry = registry;
+            machine.SetRegistryValue(Machine.CertificateKey, "BisCertThumbprint", "0123456789ABCDEF0123456789ABCDEF01234567");
             files = machine.Files();
             Machine.PostExecution(Machine.Configuration(new[] { "IIS_IUSRS" }));
             Assert.Equal(files, machine.Files());

@@ -50,6 +50,17 @@ namespace Tests
         }
 
         /// <summary>
+        /// Sets one value of a registry key, adding the key when it is missing.
+        /// </summary>
+        public void SetRegistryValue(string key, string name, string value)
+        {
+            var registry = Registry;
+            registry[key] ??= new JObject();
+            registry[key][name] = value;
+            Registry = registry;
+        }
+
+        /// <summary>
         /// A certificate configuration whose Building Integration System certificate lists these
         /// users and these dns names.
         /// </summary>

@@ -1,4 +1,3 @@
-using System;
 using Xunit;
 
 namespace Tests
@@ -24,7 +23,7 @@ namespace Tests
         public void KeepsExistingValuesAndWritesNoLogPathWithoutIisUsers()
         {
             var machine = new Machine();
-            machine.Registry = new() { [Machine.CertificateKey.ToLower()] = new Newtonsoft.Json.Linq.JObject { ["bisCertThumbprint"] = "AB" } };
+            machine.SetRegistryValue(Machine.CertificateKey.ToLower(), "bisCertThumbprint", "AB");
 
             Machine.PreExecution(Machine.Configuration(new[] { "NETWORK SERVICE" }));
 

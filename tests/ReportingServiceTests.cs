@@ -72,9 +72,7 @@ namespace Tests
             Machine.PostExecution(Machine.Configuration(new[] { "NETWORK SERVICE" }));
             Assert.Equal(new[] { "http://+:80" }, Urls(machine, WebService));
 
-            var registry = machine.Registry;
-            registry[Machine.PlatformKey]["ReportingServicesInstanceName"] = "REPORTS";
-            machine.Registry = registry;
+            machine.SetRegistryValue(Machine.PlatformKey, "ReportingServicesInstanceName", "REPORTS");
             Machine.PostExecution(Machine.Configuration(new[] { "NETWORK SERVICE" }));
             Assert.Equal(new[] { "https://bis.example.com:443" }, Urls(machine, WebService));
         }
@@ -83,9 +81,7 @@ namespace Tests
         public void LeavesARemoteReportingServerUntouched()
         {
             var machine = RsMachine();
-            var registry = machine.Registry;
-            registry[Machine.PlatformKey]["ReportingServicesServerName"] = "reports.example.com";
-            machine.Registry = registry;
+            machine.SetRegistryValue(Machine.PlatformKey, "ReportingServicesServerName", "reports.example.com");
             var files = machine.Files();
 
             Machine.PostExecution(Machine.Configuration(new[] { "NETWORK SERVICE" }));
