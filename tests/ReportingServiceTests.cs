@@ -54,6 +54,17 @@ namespace Tests
         }
 
         [Fact]
+        public void KeepsAPortOtherThan80()
+        {
+            var machine = RsMachine();
+            machine.SetRegistryValue(Machine.PlatformKey, "ReportingServicesURL", "http://reports.example.com:8080/ReportServer");
+
+            Machine.PostExecution(Machine.Configuration(new[] { "NETWORK SERVICE" }));
+
+            Assert.Equal("https://bis.example.com:8080/reportserver", (string)machine.Registry[Machine.PlatformKey]["ReportingServicesURL"]);
+        }
+
+        [Fact]
         public void FallsBackToReportManagerWhenOnlyItIsReserved()
         {
             var machine = RsMachine(portal: "ReportManager");

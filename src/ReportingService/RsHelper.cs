@@ -1,4 +1,5 @@
 using System;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using System.Runtime.Versioning;
 
@@ -40,7 +41,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator.ReportingService
         }
 
         /// <summary>
-        /// Lowercases the URL, switches to https, swaps the host and maps ":80" to ":443". The
+        /// Lowercases the URL, switches to https, swaps the host and maps port 80 to 443. The
         /// result is written to the registry.
         /// </summary>
         public string SetReportingServiceUrltoHttpsInRegistry(string url, string hostName)
@@ -64,13 +65,14 @@ namespace Ixdalin.CertificateTool.BisConfigurator.ReportingService
 
                 if (serverAddress.ToLower() != hostName.ToLower())
                 {
-                    // A plain text replace. It also changes any other place where the old host
-                    // string appears.
-                    url = url.Replace(serverAddress, hostName);
+                    // Only the host after "//" is replaced, not the same text in the path.
+                    int hostStart = url.IndexOf("//") + 2;
+                    url = url.Remove(hostStart, serverAddress.Length).Insert(hostStart, hostName);
                 }
             }
 
-            url = url.Replace(AppConstants.PortString, AppConstants.SecurePortString);
+            // Only a port of exactly 80 after the host is mapped, so 8080 stays 8080.
+            url = Regex.Replace(url, "^([^/]*//[^/]*)" + AppConstants.PortString + "(?=/|$)", "$1" + AppConstants.SecurePortString);
             Registry.SetValue(AppConstants.RootRegistryKey, AppConstants.RSUrlKey, url);
             return url;
         }
