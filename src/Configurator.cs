@@ -158,7 +158,11 @@ namespace Ixdalin.CertificateTool.BisConfigurator
                         itsecsubkey.SetValue(AppConstants.HttpsEnabledKey, "true");
                         logger.LogInformation($"Registry key '{AppConstants.HttpsEnabledKey}' not found so created");
                     }
+
+                    itsecsubkey.Dispose();
                 }
+
+                baseRegistryKey.Dispose();
             }
             catch (Exception ex)
             {

@@ -33,9 +33,10 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Common
             {
                 searchChild.Value = replaceValue;
             }
-            else if (!originValue.ToLower().Contains(replaceValue.ToLower()))
+            else if (!(delimiter + originValue + delimiter).ToLower().Contains((delimiter + replaceValue + delimiter).ToLower()))
             {
-                // For "a" with delimiter ";" and new value "b", the result is "a;b".
+                // The value counts as present only as whole delimited entries, not inside a longer
+                // one. For "a" with delimiter ";" and new value "b", the result is "a;b".
                 searchChild.Value = originValue + delimiter + replaceValue;
             }
 

@@ -32,7 +32,7 @@ namespace Microsoft.Win32
         }
     }
 
-    internal class RegistryKey
+    internal class RegistryKey : IDisposable
     {
         private readonly string _name;
 
@@ -72,6 +72,13 @@ namespace Microsoft.Win32
             keys[_name] ??= new JsonObject();
             keys[_name][name] = JsonSerializer.SerializeToNode(value, value.GetType());
             Save(keys);
+        }
+
+        /// <summary>
+        /// The stand-in holds no handle, so there is nothing to release.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         /// <summary>
