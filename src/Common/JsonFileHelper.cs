@@ -35,8 +35,8 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Common
             }
             else if (!(delimiter + originValue + delimiter).ToLower().Contains((delimiter + replaceValue + delimiter).ToLower()))
             {
-                // The value counts as present only as whole delimited entries, not inside a longer
-                // one. For "a" with delimiter ";" and new value "b", the result is "a;b".
+                // Reached when the value is no whole entry of the list, even if inside a longer one.
+                // For "a" with delimiter ";" and new value "b", the result is "a;b".
                 searchChild.Value = originValue + delimiter + replaceValue;
             }
 
