@@ -54,14 +54,14 @@ namespace Tests
         }
 
         [Fact]
-        public void KeepsAPortOtherThan80()
+        public void SwapsOnlyTheHostAndKeepsAPortOtherThan80()
         {
             var machine = RsMachine();
-            machine.SetRegistryValue(Machine.PlatformKey, "ReportingServicesURL", "http://reports.example.com:8080/ReportServer");
+            machine.SetRegistryValue(Machine.PlatformKey, "ReportingServicesURL", "http://reports:8080/Reports");
 
             Machine.PostExecution(Machine.Configuration(new[] { "NETWORK SERVICE" }));
 
-            Assert.Equal("https://bis.example.com:8080/reportserver", (string)machine.Registry[Machine.PlatformKey]["ReportingServicesURL"]);
+            Assert.Equal("https://bis.example.com:8080/reports", (string)machine.Registry[Machine.PlatformKey]["ReportingServicesURL"]);
         }
 
         [Fact]
