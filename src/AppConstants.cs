@@ -8,9 +8,9 @@ namespace Ixdalin.CertificateTool.BisConfigurator
         /// <summary>
         /// 0x0409 is LCID 1033, passed to every reporting services WMI call.
         /// </summary>
-        public const int LCIDhexaDecimal = 0x0409;
+        public const int EnglishLcid = 0x0409;
         public const string InstallationPath = "InstallationPath";
-        public const string RsUrlToremove = "http://+:80";
+        public const string RsUrlToRemove = "http://+:80";
         public const string SecurePortString = ":443";
         public const string PortString = ":80";
         /// <summary>
@@ -32,7 +32,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator
         public const string ListSslMethod = "ListSSLCertificateBindings";
         public const string RemoveSslMethod = "RemoveSSLCertificateBindings";
         public const string ListUrlMethod = "ListReservedUrls";
-        public const string ResevreUrlMethod = "ReserveURL";
+        public const string ReserveUrlMethod = "ReserveURL";
         public const string RemoveUrlMethod = "RemoveURL";
         public const string ErrorKey = "error";
         public const string UrlString = "UrlString";
@@ -58,12 +58,12 @@ namespace Ixdalin.CertificateTool.BisConfigurator
         public const string RsInstanceNameKey = "ReportingServicesInstanceName";
 
 
-        public const string IDPUrl = @"SmartClient\BISIdService\appsettings.json";
+        public const string BISIdServiceAppSettings = @"SmartClient\BISIdService\appsettings.json";
         public const string BISAPIServiceAppSettings = @"SmartClient\BISAPIService\appsettings.json";
         public const string BISPushNotificationServiceAppSettings = @"SmartClient\BISPushNotificationService\appsettings.json";
         public const string BisClientProxyWcfServerConfig=@"Platform\BisClientProxyWcfServer\BisClientProxyWcfServer.exe.config";
 
-        public const string IxdalinSTBisConfigurator = @"ConfigurationBrowser\IxdalinST.BIS.ConfigurationBrowser.exe";
+        public const string IxdalinSTBisConfigurationBrowser = @"ConfigurationBrowser\IxdalinST.BIS.ConfigurationBrowser.exe";
         public const string BisHost = "BisHost";
         public const string IISIUSRS = "IIS_IUSRS";
     }

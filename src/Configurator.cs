@@ -33,7 +33,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator
                 else
                 {
                     var certificateHelper = new CertificateHelper();
-                    var bisCertificate = CertificateHelper.GetCertificatefromPersonalStore(thumbprint);
+                    var bisCertificate = CertificateHelper.GetCertificateFromPersonalStore(thumbprint);
                     if (bisCertificate == null)
                     {
                         logger.LogInformation("BisConfiguration: No certificate found in personal store with thumprint: " + thumbprint + " ");

@@ -18,7 +18,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Common
         /// </summary>
         /// <param name="thumbprint">string</param>
         /// <returns>X509Certificate2</returns>
-        public static X509Certificate2 GetCertificatefromPersonalStore(string thumbprint)
+        public static X509Certificate2 GetCertificateFromPersonalStore(string thumbprint)
         {
             X509Certificate2 certificate = null;
 

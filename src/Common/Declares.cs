@@ -40,22 +40,22 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Common
         /// <summary>
         /// Reporting web service app name
         /// </summary>
-        public const string REPROT_WEBSERVICE_APP_NAME = "ReportServerWebService";
+        public const string REPORT_WEBSERVICE_APP_NAME = "ReportServerWebService";
 
         /// <summary>
         /// Reporting manager app name
         /// </summary>
-        public const string REPROT_MANAGER_APP_NAME = "ReportManager";
+        public const string REPORT_MANAGER_APP_NAME = "ReportManager";
 
         /// <summary>
         /// Reporting server web site app
         /// </summary>
-        public const string REPROT_SERVER_WEB_APP_NAME = "ReportServerWebApp";
+        public const string REPORT_SERVER_WEB_APP_NAME = "ReportServerWebApp";
 
         /// <summary>
         /// Report service key
         /// </summary>
-        public const string REPROT_WEBSERVICE_URL_REG_KEY = "ReportingServicesURL";
+        public const string REPORT_WEBSERVICE_URL_REG_KEY = "ReportingServicesURL";
 
         /// <summary>
         /// English language code id

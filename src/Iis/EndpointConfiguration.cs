@@ -17,7 +17,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Iis
     public class EndpointConfiguration
     {
         private ILogger _logger;
-        private string _bisInstallationpath = string.Empty;
+        private string _bisInstallationPath = string.Empty;
         public EndpointConfiguration(ILogger logger)
         {
             _logger = logger;
@@ -33,7 +33,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Iis
 
             // The installation path is joined by plain concatenation, so the registry value must
             // end with a backslash, as the default does.
-            _bisInstallationpath = (string)Registry.GetValue(AppConstants.RootRegistryKey, AppConstants.InstallationPath, @"c:\mgts\");
+            _bisInstallationPath = (string)Registry.GetValue(AppConstants.RootRegistryKey, AppConstants.InstallationPath, @"c:\mgts\");
 
             UpdateAmsUrlInIdpCors();
             string hostname = certificate.GetNameInfo(X509NameType.SimpleName, false);
@@ -48,7 +48,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Iis
             string hostName = Dns.GetHostName();
             string amsReplacementHost1 = "https://" + hostName + ":5706";
             string amsReplacementHost2 = "https://" + hostName + ":50002";
-            string pathname = _bisInstallationpath + AppConstants.IDPUrl;
+            string pathname = _bisInstallationPath + AppConstants.BISIdServiceAppSettings;
             string replacementString1 = amsReplacementHost1 + "," + amsReplacementHost2;
             string keyToReplace = "AllowedCorsOrigins";
             var result = JsonFileHelper.AppendJson(File.ReadAllText(pathname), keyToReplace.Split(".").ToList(), replacementString1, ",");
@@ -63,9 +63,9 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Iis
             var hostname = hostnameText;
             List<string> pathList = new List<string>
             {
-                _bisInstallationpath + AppConstants.BISAPIServiceAppSettings,
-                _bisInstallationpath + AppConstants.BISPushNotificationServiceAppSettings,
-                _bisInstallationpath + AppConstants.BisClientProxyWcfServerConfig
+                _bisInstallationPath + AppConstants.BISAPIServiceAppSettings,
+                _bisInstallationPath + AppConstants.BISPushNotificationServiceAppSettings,
+                _bisInstallationPath + AppConstants.BisClientProxyWcfServerConfig
             };
 
             foreach (var pathname in pathList)
@@ -106,15 +106,15 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Iis
 
         private void SetUrlInConfigBrowser(string hostName)
         {
-            if (!File.Exists(_bisInstallationpath + AppConstants.IxdalinSTBisConfigurator))
+            if (!File.Exists(_bisInstallationPath + AppConstants.IxdalinSTBisConfigurationBrowser))
             {
-                _logger.LogInformation("BisConfiguration: no file exist in path: " + _bisInstallationpath + AppConstants.IxdalinSTBisConfigurator);
+                _logger.LogInformation("BisConfiguration: no file exist in path: " + _bisInstallationPath + AppConstants.IxdalinSTBisConfigurationBrowser);
                 return;
             }
             string uri = string.Empty;
             string key = AppConstants.BisHost;
 
-            Configuration config = ConfigurationManager.OpenExeConfiguration(_bisInstallationpath + AppConstants.IxdalinSTBisConfigurator);
+            Configuration config = ConfigurationManager.OpenExeConfiguration(_bisInstallationPath + AppConstants.IxdalinSTBisConfigurationBrowser);
 
             if (config.AppSettings.Settings[key] != null)
             {

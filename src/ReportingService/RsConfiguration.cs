@@ -39,17 +39,17 @@ namespace Ixdalin.CertificateTool.BisConfigurator.ReportingService
                 RsHelper rsHelper = new RsHelper();
                 // Rewrites the registered URL to HTTPS on port 443 with the certificate host name,
                 // and stores it back in the registry.
-                rsurl = rsHelper.SetReportingServiceUrltoHttpsInRegistry(rsurl, certificate.GetNameInfo(X509NameType.SimpleName, false));
+                rsurl = rsHelper.SetReportingServiceUrlToHttpsInRegistry(rsurl, certificate.GetNameInfo(X509NameType.SimpleName, false));
                 string url = "https://" + rsurl.Split('/')[2];
 
                 // Existing bindings are read first, so they can be removed after the URL
                 // reservations are cleared.
-                var cresult = wmiConfig.ListSSLCertificateBindings(AppConstants.LCIDhexaDecimal);
+                var cresult = wmiConfig.ListSSLCertificateBindings(AppConstants.EnglishLcid);
                 var applicationNames = cresult.application;
                 var hashCertificate = cresult.certificateHash;
 
                 string webServiceName = "ReportServerWebService";
-                string webPortalNAme = "ReportServerWebApp";
+                string webPortalName = "ReportServerWebApp";
                 var webAppNames = wmiConfig.GetApplications();
                 // Newer installs name the portal ReportServerWebApp and older ones ReportManager.
                 // If neither exists, the default name is still used.
@@ -57,7 +57,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator.ReportingService
                 {
                     if (webAppNames.Where(x => x.ToLower() == "ReportManager".ToLower()).FirstOrDefault() != null)
                     {
-                        webPortalNAme = "ReportManager";
+                        webPortalName = "ReportManager";
                     }
                     else
                     {
@@ -72,32 +72,32 @@ namespace Ixdalin.CertificateTool.BisConfigurator.ReportingService
                 // new reservations are made.
                 foreach (var str in reservedUrlStrings)
                 {
-                    wmiConfig.RemoveURL(webServiceName, str, AppConstants.LCIDhexaDecimal);
-                    wmiConfig.RemoveURL(webPortalNAme, str, AppConstants.LCIDhexaDecimal);
+                    wmiConfig.RemoveURL(webServiceName, str, AppConstants.EnglishLcid);
+                    wmiConfig.RemoveURL(webPortalName, str, AppConstants.EnglishLcid);
                 }
 
                 var alternateDomainNames = CertificateHelper.GetSubjectAlternativeDnsNames(certificate, additionalCertificates);
                 foreach (var str in alternateDomainNames)
                 {
                     string url1 = "https://" + str + ":" + AppConstants.ReportingServicesPort;
-                    wmiConfig.RemoveURL(webPortalNAme, url1, AppConstants.LCIDhexaDecimal);
-                    wmiConfig.RemoveURL(webServiceName, url1, AppConstants.LCIDhexaDecimal);
+                    wmiConfig.RemoveURL(webPortalName, url1, AppConstants.EnglishLcid);
+                    wmiConfig.RemoveURL(webServiceName, url1, AppConstants.EnglishLcid);
                 }
 
-                wmiConfig.RemoveURL(webServiceName, url, AppConstants.LCIDhexaDecimal);
-                wmiConfig.RemoveURL(webPortalNAme, url, AppConstants.LCIDhexaDecimal);
+                wmiConfig.RemoveURL(webServiceName, url, AppConstants.EnglishLcid);
+                wmiConfig.RemoveURL(webPortalName, url, AppConstants.EnglishLcid);
                 _logger.LogInformation("BisConfiguration: Removed existing url");
 
                 // The application and hash arrays from the list call are taken to be parallel and
                 // of equal length.
                 for (int i = 0; i < hashCertificate.Length; i++)
                 {
-                    wmiConfig.RemoveSSLCertificateBindings(applicationNames[i], hashCertificate[i], AppConstants.RsIPAddress, AppConstants.ReportingServicesPort, AppConstants.LCIDhexaDecimal);
+                    wmiConfig.RemoveSSLCertificateBindings(applicationNames[i], hashCertificate[i], AppConstants.RsIPAddress, AppConstants.ReportingServicesPort, AppConstants.EnglishLcid);
                     _logger.LogInformation("BisConfiguration: Removed existing binding for " + applicationNames[i] + " ");
                 }
 
-                wmiConfig.SetReserveURL(webServiceName, url, AppConstants.LCIDhexaDecimal);
-                wmiConfig.SetReserveURL(webPortalNAme, url, AppConstants.LCIDhexaDecimal);
+                wmiConfig.SetReserveURL(webServiceName, url, AppConstants.EnglishLcid);
+                wmiConfig.SetReserveURL(webPortalName, url, AppConstants.EnglishLcid);
 
                 // Alternate names are reserved too, except the one that equals the main URL. This
                 // skips a duplicate reservation.
@@ -106,21 +106,21 @@ namespace Ixdalin.CertificateTool.BisConfigurator.ReportingService
                     string url1 = "https://" + str + ":" + AppConstants.ReportingServicesPort;
                     if (url1.ToLower() != url.ToLower())
                     {
-                        wmiConfig.SetReserveURL(webPortalNAme, url1, AppConstants.LCIDhexaDecimal);
-                        wmiConfig.SetReserveURL(webServiceName, url1, AppConstants.LCIDhexaDecimal);
+                        wmiConfig.SetReserveURL(webPortalName, url1, AppConstants.EnglishLcid);
+                        wmiConfig.SetReserveURL(webServiceName, url1, AppConstants.EnglishLcid);
                     }
 
                 }
 
-                wmiConfig.CreateSSLCertificateBinding(webServiceName, certificate.Thumbprint.ToLower(), AppConstants.RsIPAddress, AppConstants.ReportingServicesPort, AppConstants.LCIDhexaDecimal);
+                wmiConfig.CreateSSLCertificateBinding(webServiceName, certificate.Thumbprint.ToLower(), AppConstants.RsIPAddress, AppConstants.ReportingServicesPort, AppConstants.EnglishLcid);
                 _logger.LogInformation("BisConfiguration: created SSL binding for " + webServiceName + " ");
-                wmiConfig.CreateSSLCertificateBinding(webPortalNAme, certificate.Thumbprint.ToLower(), AppConstants.RsIPAddress, AppConstants.ReportingServicesPort, AppConstants.LCIDhexaDecimal);
-                _logger.LogInformation("BisConfiguration: created SSL binding for " + webPortalNAme + " ");
+                wmiConfig.CreateSSLCertificateBinding(webPortalName, certificate.Thumbprint.ToLower(), AppConstants.RsIPAddress, AppConstants.ReportingServicesPort, AppConstants.EnglishLcid);
+                _logger.LogInformation("BisConfiguration: created SSL binding for " + webPortalName + " ");
 
                 // The plain HTTP wildcard reservation on port 80 is removed last, leaving HTTPS
                 // only.
-                wmiConfig.RemoveURL(webServiceName, AppConstants.RsUrlToremove, AppConstants.LCIDhexaDecimal);
-                wmiConfig.RemoveURL(webPortalNAme, AppConstants.RsUrlToremove, AppConstants.LCIDhexaDecimal);
+                wmiConfig.RemoveURL(webServiceName, AppConstants.RsUrlToRemove, AppConstants.EnglishLcid);
+                wmiConfig.RemoveURL(webPortalName, AppConstants.RsUrlToRemove, AppConstants.EnglishLcid);
                 _logger.LogInformation("BisConfiguration: Reporting service configuration done");
             }
             catch (Exception ex)

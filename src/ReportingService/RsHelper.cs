@@ -8,7 +8,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator.ReportingService
     [SupportedOSPlatform("windows")]
     public class RsHelper
     {
-        public int GetInstalledNamesapceVersion()
+        public int GetInstalledNamespaceVersion()
         {
             // A missing value yields 0, which selects the older instance-name lookup below.
             return Convert.ToInt32(Registry.GetValue(AppConstants.RootRegistryKey, AppConstants.RSVersionKey , 0));
@@ -21,7 +21,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator.ReportingService
         public string GetDbInstanceName()
         {
             string reportingServicesInstanceName = string.Empty;
-            if (GetInstalledNamesapceVersion() >= 14)
+            if (GetInstalledNamespaceVersion() >= 14)
             {
                 reportingServicesInstanceName = AppConstants.SSRS;
             }
@@ -44,7 +44,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator.ReportingService
         /// Lowercases the URL, switches to https, swaps the host and maps port 80 to 443. The
         /// result is written to the registry.
         /// </summary>
-        public string SetReportingServiceUrltoHttpsInRegistry(string url, string hostName)
+        public string SetReportingServiceUrlToHttpsInRegistry(string url, string hostName)
         {
             url = url.ToLower();
             if (!url.StartsWith(AppConstants.HttpsProtocol))

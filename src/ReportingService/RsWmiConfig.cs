@@ -21,7 +21,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator.ReportingService
             string instanceName = rsHelper.GetDbInstanceName();
             // For example, instance SSRS with version 14 gives
             // \\MACHINE\root\Microsoft\SqlServer\ReportServer\RS_SSRS\v14\Admin.
-            var wmiString = $@"\\{Environment.MachineName}\root\Microsoft\SqlServer\ReportServer\RS_{instanceName}\v{rsHelper.GetInstalledNamesapceVersion()}\Admin";
+            var wmiString = $@"\\{Environment.MachineName}\root\Microsoft\SqlServer\ReportServer\RS_{instanceName}\v{rsHelper.GetInstalledNamespaceVersion()}\Admin";
             var connection = new ConnectionOptions
             {
                 Authentication = AuthenticationLevel.Default
@@ -68,12 +68,12 @@ namespace Ixdalin.CertificateTool.BisConfigurator.ReportingService
         {
             try
             {
-                var inParameters = _rsInstance.GetMethodParameters(AppConstants.ResevreUrlMethod);
+                var inParameters = _rsInstance.GetMethodParameters(AppConstants.ReserveUrlMethod);
                 inParameters.SetPropertyValue(AppConstants.Application, Application);
                 inParameters.SetPropertyValue(AppConstants.UrlString, UrlString);
                 inParameters.SetPropertyValue(AppConstants.LcidKey, lcid);
 
-                var outParameters = _rsInstance.InvokeMethod(AppConstants.ResevreUrlMethod, inParameters, null);
+                var outParameters = _rsInstance.InvokeMethod(AppConstants.ReserveUrlMethod, inParameters, null);
                 // A non-empty "error" out value is treated as failure. The exception is caught
                 // just below, so callers only see a log entry.
                 var outpropertyvalue = outParameters.GetPropertyValue(AppConstants.ErrorKey).ToString();
