@@ -40,10 +40,10 @@ namespace Ixdalin.CertificateTool.BisConfigurator
                     }
                     else
                     {
-                        // "allowed" is true only when no additional certificate lists IIS_IUSRS,
+                        // iisUsersNotAllowed is true only when no additional certificate lists IIS_IUSRS,
                         // so the web server and endpoint steps run only when at least one does.
-                        bool allowed = configuration.AdditionalCertificates.Find(c => c.AllowedUsers.Contains(AppConstants.IISIUSRS)) == null;
-                        if (!allowed)
+                        bool iisUsersNotAllowed = configuration.AdditionalCertificates.Find(c => c.AllowedUsers.Contains(AppConstants.IISIUSRS)) == null;
+                        if (!iisUsersNotAllowed)
                         {
                             var iisConfig = new IisConfiguration(logger);
                             iisConfig.Configure(bisCertificate);
@@ -62,7 +62,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator
                             // untouched.
                             if (reportingServerName.ToLower() == Environment.MachineName.ToLower())
                             {
-                                if (allowed)
+                                if (iisUsersNotAllowed)
                                 {
                                     var binding = new CertificateBinding();
                                     binding.RemoveBinding("0.0.0.0", 443);
@@ -80,7 +80,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator
 
                         // Endpoint files are rewritten after reporting services, so a reporting
                         // failure, which RsConfiguration only logs, does not stop this step.
-                        if (!allowed)
+                        if (!iisUsersNotAllowed)
                         {
                             var endpointConfig = new EndpointConfiguration(logger);
                             endpointConfig.Configure(bisCertificate);
@@ -105,7 +105,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator
             {
                 // Same test as in PostExecution: true means no additional certificate names
                 // IIS_IUSRS.
-                bool isIIS_IUSRS = configuration.AdditionalCertificates.Find(c => c.AllowedUsers.Contains(AppConstants.IISIUSRS)) == null;
+                bool iisUsersNotAllowed = configuration.AdditionalCertificates.Find(c => c.AllowedUsers.Contains(AppConstants.IISIUSRS)) == null;
                 // The key is opened writable because values may be added below. If it is missing,
                 // it is created.
                 var baseRegistryKey = Registry.LocalMachine.OpenSubKey(AppConstants.CertificateSubKey, true);
@@ -138,7 +138,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator
 
                 // The log path and the HTTPS flag are written only when some certificate names
                 // IIS_IUSRS.
-                if (!isIIS_IUSRS)
+                if (!iisUsersNotAllowed)
                 {
                     if (baseRegistryKey.GetValue(AppConstants.LogPath) == null)
                     {

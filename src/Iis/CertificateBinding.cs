@@ -17,19 +17,19 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Iis
         {
             using ServerManager manager = new ServerManager();
             var site = manager.Sites.Where(s => s.Name == siteName).FirstOrDefault();
-            var certificate = site.Bindings.Where(b => b.Protocol == AppConstants.Https).FirstOrDefault();
+            var httpsBinding = site.Bindings.Where(b => b.Protocol == AppConstants.Https).FirstOrDefault();
 
-            if (certificate == null)
+            if (httpsBinding == null)
             {
                 site.Bindings.Add(AppConstants.IisBindingString, certHash, StoreName.My.ToString());
             }
             else
             {
-                certificate.CertificateHash = certHash;
-                certificate.CertificateStoreName = StoreName.My.ToString();
+                httpsBinding.CertificateHash = certHash;
+                httpsBinding.CertificateStoreName = StoreName.My.ToString();
                 // Writes back the same value to mark the binding as changed, so the new
                 // certificate applies on commit.
-                certificate.BindingInformation = certificate.BindingInformation;
+                httpsBinding.BindingInformation = httpsBinding.BindingInformation;
             }
 
             manager.CommitChanges();

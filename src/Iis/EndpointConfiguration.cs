@@ -92,8 +92,8 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Iis
                     File.WriteAllText(pathname, result);
 
 
-                    Regex rxPNServiceUrlService = new Regex(@"^.*\WPNServiceURL\W.*$", RegexOptions.Multiline);
-                    result = rxPNServiceUrlService.Replace(result, "\t<add key=\"PNServiceURL\" value=\"https://" + hostname + "/BISPushNotificationService/api\" /> ");
+                    Regex rxPNService = new Regex(@"^.*\WPNServiceURL\W.*$", RegexOptions.Multiline);
+                    result = rxPNService.Replace(result, "\t<add key=\"PNServiceURL\" value=\"https://" + hostname + "/BISPushNotificationService/api\" /> ");
                     File.WriteAllText(pathname, result);
                 }
             }

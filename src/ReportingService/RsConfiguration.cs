@@ -44,9 +44,9 @@ namespace Ixdalin.CertificateTool.BisConfigurator.ReportingService
 
                 // Existing bindings are read first, so they can be removed after the URL
                 // reservations are cleared.
-                var cresult = wmiConfig.ListSSLCertificateBindings(AppConstants.EnglishLcid);
-                var applicationNames = cresult.application;
-                var hashCertificate = cresult.certificateHash;
+                var sslBindings = wmiConfig.ListSSLCertificateBindings(AppConstants.EnglishLcid);
+                var applicationNames = sslBindings.application;
+                var hashCertificate = sslBindings.certificateHash;
 
                 string webServiceName = "ReportServerWebService";
                 string webPortalName = "ReportServerWebApp";
@@ -79,9 +79,9 @@ namespace Ixdalin.CertificateTool.BisConfigurator.ReportingService
                 var alternateDomainNames = CertificateHelper.GetSubjectAlternativeDnsNames(certificate, additionalCertificates);
                 foreach (var str in alternateDomainNames)
                 {
-                    string url1 = "https://" + str + ":" + AppConstants.ReportingServicesPort;
-                    wmiConfig.RemoveURL(webPortalName, url1, AppConstants.EnglishLcid);
-                    wmiConfig.RemoveURL(webServiceName, url1, AppConstants.EnglishLcid);
+                    string alternateUrl = "https://" + str + ":" + AppConstants.ReportingServicesPort;
+                    wmiConfig.RemoveURL(webPortalName, alternateUrl, AppConstants.EnglishLcid);
+                    wmiConfig.RemoveURL(webServiceName, alternateUrl, AppConstants.EnglishLcid);
                 }
 
                 wmiConfig.RemoveURL(webServiceName, url, AppConstants.EnglishLcid);
@@ -103,11 +103,11 @@ namespace Ixdalin.CertificateTool.BisConfigurator.ReportingService
                 // skips a duplicate reservation.
                 foreach (var str in alternateDomainNames)
                 {
-                    string url1 = "https://" + str + ":" + AppConstants.ReportingServicesPort;
-                    if (url1.ToLower() != url.ToLower())
+                    string alternateUrl = "https://" + str + ":" + AppConstants.ReportingServicesPort;
+                    if (alternateUrl.ToLower() != url.ToLower())
                     {
-                        wmiConfig.SetReserveURL(webPortalName, url1, AppConstants.EnglishLcid);
-                        wmiConfig.SetReserveURL(webServiceName, url1, AppConstants.EnglishLcid);
+                        wmiConfig.SetReserveURL(webPortalName, alternateUrl, AppConstants.EnglishLcid);
+                        wmiConfig.SetReserveURL(webServiceName, alternateUrl, AppConstants.EnglishLcid);
                     }
 
                 }
