@@ -32,7 +32,6 @@ namespace Ixdalin.CertificateTool.BisConfigurator
                 }
                 else
                 {
-                    var certificateHelper = new CertificateHelper();
                     var bisCertificate = CertificateHelper.GetCertificateFromPersonalStore(thumbprint);
                     if (bisCertificate == null)
                     {
@@ -65,7 +64,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator
                                 if (iisUsersNotAllowed)
                                 {
                                     var binding = new CertificateBinding();
-                                    binding.RemoveBinding("0.0.0.0", 443);
+                                    binding.RemoveBinding(Declares.IP_ADDRESS_ZERO, Declares.HTTPS_PORT);
                                 }
 
                                 var rsConfig = new RsConfiguration(logger);

@@ -31,7 +31,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Common
                 // The last argument is false, so expired or untrusted certificates are returned as
                 // well. Thumbprint matching is exact, so hidden characters or spaces in the string
                 // give no match.
-                X509Certificate2Collection storecollection = (X509Certificate2Collection)store.Certificates.Find(
+                X509Certificate2Collection storecollection = store.Certificates.Find(
                     X509FindType.FindByThumbprint, thumbprint, false);
 
                 if (storecollection.Count > 0)

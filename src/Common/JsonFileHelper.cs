@@ -14,8 +14,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Common
         public static string ReplaceJson(string jsonString, List<string> jsonChildNames, string replaceValue)
         {
             dynamic jsonObj = JsonConvert.DeserializeObject(jsonString);
-            int index = 0;
-            var searchChild = GetLastChild(jsonObj, jsonChildNames, index);
+            var searchChild = GetLastChild(jsonObj, jsonChildNames, 0);
             searchChild.Value = replaceValue;
 
             return jsonObj.ToString();
@@ -25,8 +24,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Common
         public static string AppendJson(string jsonString, List<string> jsonChildNames, string replaceValue, string delimiter)
         {
             dynamic jsonObj = JsonConvert.DeserializeObject(jsonString);
-            int index = 0;
-            var searchChild = GetLastChild(jsonObj, jsonChildNames, index);
+            var searchChild = GetLastChild(jsonObj, jsonChildNames, 0);
 
             string originValue = searchChild.Value;
             if (string.IsNullOrEmpty(originValue))

@@ -58,9 +58,8 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Iis
             _logger.LogInformation("BisConfiguration: Ams url updated in idp cors");
         }
 
-        private void UpdateEndpointsInConfigFiles(string hostnameText)
+        private void UpdateEndpointsInConfigFiles(string hostname)
         {
-            var hostname = hostnameText;
             List<string> pathList = new List<string>
             {
                 _bisInstallationPath + AppConstants.BISAPIServiceAppSettings,
@@ -101,7 +100,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Iis
 
             // The browser config is also updated by Configure right after this call, so it is
             // written twice with the same host.
-            SetUrlInConfigBrowser(hostnameText);
+            SetUrlInConfigBrowser(hostname);
         }
 
         private void SetUrlInConfigBrowser(string hostName)
@@ -135,7 +134,7 @@ namespace Ixdalin.CertificateTool.BisConfigurator.Iis
                 }
 
                 // Throws if the result is not a valid absolute URI, before anything is saved.
-                var result = new Uri(uri);
+                _ = new Uri(uri);
 
                 config.AppSettings.Settings[key].Value = uri;
             }
